@@ -60,7 +60,7 @@ namespace NORBEZA.Omega
                 // Initialize managers
                 _loggingManager = new LoggingManager(null, true);
                 _gameProcessManager = new GameProcessManager(_loggingManager, appPath);
-                _launcherSettingsManager = new LauncherSettingsManager(_loggingManager, "https://launcher.example");
+                _launcherSettingsManager = new LauncherSettingsManager(_loggingManager, System.Configuration.ConfigurationManager.AppSettings["LauncherUrl"] ?? "https://launcher.example");
                 _systemTrayManager = new SystemTrayManager(this, _loggingManager, _launcherSettingsManager.MinimizeToTrayOnPlay);
                 _singleInstanceManager = new SingleInstanceManager(_loggingManager);
                 _languageManager = new LanguageManager(_loggingManager);
@@ -509,7 +509,7 @@ namespace NORBEZA.Omega
                 }
 
                 var localManifest = _versionManager.LoadLocalManifest();
-                bool manifestNeedsSync = VersionManager.NeedsManifestSync(manifestResult?.Manifest, localManifest);
+                bool manifestNeedsSync = VersionManager.NeedsManifestSync(manifestResult?.Manifest, localManifest, false);
 
                 if (manifestNeedsSync)
                 {
@@ -518,9 +518,7 @@ namespace NORBEZA.Omega
                         Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ""),
                         DownloadConfigManager.GetBaseDownloadUrl(branchConfig),
                         serverJsonContent,
-                        branchConfig,
-                        isManualUpdate: false,
-                        skipStartupUpdate: false);
+                        branchConfig);
                     return;
                 }
 
@@ -571,7 +569,7 @@ namespace NORBEZA.Omega
             try
             {
                 var initResult = await _webView2CommunicationManager.InitializeAsync(webView21,
-                    LauncherAuthToken.BuildAuthenticatedUri(new Uri("https://launcher.example", UriKind.Absolute), "LAUNCHER_AUTH_SECRET_PLACEHOLDER"));
+                    LauncherAuthToken.BuildAuthenticatedUri(new Uri(System.Configuration.ConfigurationManager.AppSettings["LauncherUrl"] ?? "https://launcher.example", UriKind.Absolute), "LAUNCHER_AUTH_SECRET_PLACEHOLDER"));
                 if (!initResult)
                 {
                     // _webView2InitFailed is set by OnInitializationFailed (runtime errors, etc.)
@@ -634,7 +632,7 @@ namespace NORBEZA.Omega
         {
             try
             {
-                await _downloadManager.VerifyAndDownloadFilesAsync(manifestUrl, localPath, branchServerUrl, serverVersion, branchConfig, isManualUpdate: false, skipStartupUpdate: false).ConfigureAwait(true);
+                await _downloadManager.VerifyAndDownloadFilesAsync(manifestUrl, localPath, branchServerUrl, serverVersion, branchConfig).ConfigureAwait(true);
             }
             catch (Exception ex)
             {

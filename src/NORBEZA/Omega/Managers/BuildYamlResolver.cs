@@ -19,7 +19,7 @@ namespace NORBEZA.Omega.Managers
         {
             get
             {
-                return "https://cdn.launcher.example";
+                return System.Configuration.ConfigurationManager.AppSettings["CdnBaseUrl"] ?? "https://cdn.launcher.example";
             }
         }
 

@@ -242,7 +242,7 @@ namespace NORBEZA.Omega.Managers
                 var verifyResult = await _fileVerificationManager.VerifyFilesAsync(
                         combinedChecksums,
                         localPath,
-                        statusMessage: "verifying_files").ConfigureAwait(false);
+                        statusText: "verifying_files").ConfigureAwait(false);
 
                 bool allFilesValid = verifyResult.Item1;
                 int processedFiles = verifyResult.Item2;
@@ -505,7 +505,7 @@ namespace NORBEZA.Omega.Managers
                 verifyResult = await _fileVerificationManager.VerifyFilesAsync(
                         combinedChecksums,
                         localPath,
-                        statusMessage: "verifying_files").ConfigureAwait(false);
+                        statusText: "verifying_files").ConfigureAwait(false);
 
                 bool finalAllFilesValid = verifyResult.Item1;
                 int finalProcessedFiles = verifyResult.Item2;
@@ -673,7 +673,7 @@ namespace NORBEZA.Omega.Managers
                         }
                     };
 
-                    totalBytesRead = await DownloadFileResumableAsync(fileUrl, destinationPath, progressAction)
+                    totalBytesRead = await FileDownloadHelper.DownloadToFileAsync(fileUrl, destinationPath, DownloadUserAgent, progressAction)
                              .ConfigureAwait(false);
 
                     lastIoException = null;

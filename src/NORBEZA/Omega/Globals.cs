@@ -1,0 +1,10 @@
+namespace NORBEZA.Omega
+{
+    /// <summary>
+    /// Process-wide references shared between the forms.
+    /// </summary>
+    public static class Globals
+    {
+        public static Main pForm;
+    }
+}
