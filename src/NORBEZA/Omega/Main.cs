@@ -50,7 +50,7 @@ namespace NORBEZA.Omega
         [DllImport("user32.dll")]
         private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
-        public string appPath = Path.GetDirectoryName(Application.ExecutablePath) + "\\";
+        public string appPath = Path.GetDirectoryName(Application.ExecutablePath) + Path.DirectorySeparatorChar;
 
 
         public Main()
@@ -150,11 +150,10 @@ namespace NORBEZA.Omega
                     }
                     else
                     {
+                        // Application.Run shows the form, after Load and Shown below are subscribed (Mono raises Shown inside Show()).
                         webView21.Visible = true;
-                        Visible = true;
                         ShowInTaskbar = true;
                         WindowState = FormWindowState.Normal;
-                        Show();
                         BringToFront();
                         Activate();
                     }
@@ -328,7 +327,7 @@ namespace NORBEZA.Omega
             {
                 if (_systemTrayManager.IsMinimizedToTray)
                 {
-                    _systemTrayManager.RestoreFromTray();
+                    BeginInvoke(new Action(_systemTrayManager.RestoreFromTray));
                 }
             };
             _gameProcessManager.OnNORBEZANotFound += () =>
@@ -733,6 +732,7 @@ namespace NORBEZA.Omega
             this.Text = "Game Launcher";
             this.TransparencyKey = System.Drawing.Color.FromArgb(0, 0, 40);
             this.Shown += new System.EventHandler(pForm_Shown);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(pForm_FormClosing);
             ((System.ComponentModel.ISupportInitialize)(this.webView21)).EndInit();
             this.ResumeLayout(false);
 

@@ -332,6 +332,7 @@ namespace NORBEZA.Omega.Managers
             return new BranchManifest
             {
                 Version = string.IsNullOrWhiteSpace(serverManifest.Version) ? "0.000" : serverManifest.Version.Trim(),
+                VersionCode = serverManifest.VersionCode,
                 UpdatedAt = string.IsNullOrWhiteSpace(serverManifest.UpdatedAt)
                     ? DateTime.UtcNow.ToString("o")
                     : serverManifest.UpdatedAt,

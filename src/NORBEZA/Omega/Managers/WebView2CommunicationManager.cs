@@ -1065,7 +1065,8 @@ namespace NORBEZA.Omega.Managers
                     return;
                 }
 
-                Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
+                // Mono's shell execute of a URL does not reach xdg-open, so it is named there.
+                Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") : new ProcessStartInfo { FileName = url, UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -1953,7 +1954,7 @@ namespace NORBEZA.Omega.Managers
                         if (File.Exists(systemEnvPath))
                         {
                             // Try to open the file in read mode to ensure it's fully written and accessible
-                            using (FileStream fs = File.OpenRead(systemEnvPath))
+                            using (FileStream fs = new FileStream(systemEnvPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                             {
                                 // Reload language from SystemEnv.txt
                                 _languageManager?.RefreshLanguage();
