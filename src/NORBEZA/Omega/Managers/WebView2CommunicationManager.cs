@@ -1902,6 +1902,7 @@ namespace NORBEZA.Omega.Managers
             try
             {
                 string systemEnvPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "user", "SystemEnv.txt");
+                EnsureSystemEnvFileExists(systemEnvPath);
                 string systemEnvDirectory = Path.GetDirectoryName(systemEnvPath);
                 
                 if (!Directory.Exists(systemEnvDirectory))
