@@ -50,9 +50,7 @@ namespace NorbeRen.Tests
 
             File.WriteAllText(PathOf("launcher.local.config"),
                 "<appSettings><add key=\"LauncherUrl\" value=\"http://127.0.0.1:18765\" /><add key=\"CdnBaseUrl\" value=\"http://127.0.0.1:18765\" /></appSettings>");
-            string client = PathOf("NorbezaClient.exe");
-            File.Copy(Path.Combine(Stubs, "client", "NorbezaClient.exe"), client, true);
-            Process.Start("chmod", "+x \"" + client + "\"").WaitForExit();
+            LayClient(Dir);
             Environment.SetEnvironmentVariable("NORBEZA_CLIENT_SECONDS", "1");
             Environment.SetEnvironmentVariable("NORBEZA_OPEN_LOG", PathOf("open.log"));
             string path = Environment.GetEnvironmentVariable("PATH") ?? "";
@@ -92,17 +90,22 @@ namespace NorbeRen.Tests
             throw new TimeoutException("the CDN stand-in did not start");
         }
 
-        public static string Md5(string relative)
+        /// <summary>Lays the game client stand-in into the folder with its run bit.</summary>
+        public static void LayClient(string folder)
         {
-            using (var md5 = MD5.Create())
-            using (var stream = File.OpenRead(PathOf(relative)))
-                return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+            string client = Path.Combine(folder, "NorbezaClient.exe");
+            File.Copy(Path.Combine(Stubs, "client", "NorbezaClient.exe"), client, true);
+            Process.Start("chmod", "+x \"" + client + "\"").WaitForExit();
         }
 
-        public static string CdnMd5(string branchFile)
+        public static string Md5(string relative) => FileMd5(PathOf(relative));
+
+        public static string CdnMd5(string branchFile) => FileMd5(Path.Combine(Stubs, "cdn", branchFile));
+
+        private static string FileMd5(string path)
         {
             using (var md5 = MD5.Create())
-            using (var stream = File.OpenRead(Path.Combine(Stubs, "cdn", branchFile)))
+            using (var stream = File.OpenRead(path))
                 return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
         }
 

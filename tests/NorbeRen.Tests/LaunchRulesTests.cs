@@ -36,8 +36,7 @@ namespace NorbeRen.Tests
         [Fact]
         public async Task Client_arguments_keep_spaces_quotes_and_empty_values()
         {
-            File.Copy(Path.Combine(Install.Stubs, "client", "NorbezaClient.exe"), Path.Combine(_folder, "NorbezaClient.exe"));
-            System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(_folder, "NorbezaClient.exe") + "\"").WaitForExit();
+            Install.LayClient(_folder);
             Environment.SetEnvironmentVariable("NORBEZA_CLIENT_SECONDS", "0");
             var states = new List<bool>();
             var game = new GameProcessManager(_log, _folder);
