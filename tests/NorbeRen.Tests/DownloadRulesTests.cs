@@ -26,6 +26,7 @@ namespace NorbeRen.Tests
 
             Assert.Equal("https://cdn.example/main/game", DownloadConfigManager.GetBaseDownloadUrl(plain));
             Assert.Equal("https://cdn.example/main/files", DownloadConfigManager.GetBaseDownloadUrl(files));
+            Assert.Equal("https://cdn.example/main/pkg", DownloadConfigManager.GetBaseDownloadUrl(new BranchConfig { BranchDownloadLink = "https://cdn.example/main/pkg/", GameFilesPrefix = "pkg" }));
             Assert.Equal("https://cdn.example/main/files/version.json", DownloadConfigManager.GetBranchVersionJsonUrl(files));
             Assert.Equal("https://cdn.example/main/data.json", DownloadConfigManager.GetBranchDataJsonUrl(files));
             Assert.Equal("https://cdn.example/launcher/launcher_version.txt", DownloadConfigManager.GetLauncherVersionUrl(files));

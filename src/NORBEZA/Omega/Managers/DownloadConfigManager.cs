@@ -21,7 +21,7 @@ namespace NORBEZA.Omega.Managers
 
         /// <summary>
         /// Gets the base download URL for game files from branch config.
-        /// Appends the game files prefix only when the branch link does not already end with "/files".
+        /// Appends the game files prefix only when the branch link does not already end with it or with "/files".
         /// </summary>
         /// <param name="branchConfig">Branch configuration containing the download base URL</param>
         /// <returns>Base URL for file downloads from the specific branch</returns>
@@ -40,12 +40,13 @@ namespace NORBEZA.Omega.Managers
             }
 
             var baseUrl = branchConfig.BranchDownloadLink.TrimEnd('/');
-            // When the link already ends in "/files", the configured prefix isn't added again. For
-            // example, ".../main/files/" stays ".../main/files", while ".../main" with prefix
-            // "files" becomes ".../main/files".
-            if (!baseUrl.EndsWith("/files", StringComparison.OrdinalIgnoreCase))
+            var prefix = (branchConfig.GameFilesPrefix ?? "files").Trim().Trim('/');
+            // When the link already ends in "/files" or in the configured prefix, the prefix isn't
+            // added again. For example, ".../main/pkg/" with prefix "pkg" stays ".../main/pkg",
+            // while ".../main" with prefix "pkg" becomes ".../main/pkg".
+            if (!baseUrl.EndsWith("/files", StringComparison.OrdinalIgnoreCase) &&
+                !baseUrl.EndsWith("/" + prefix, StringComparison.OrdinalIgnoreCase))
             {
-                var prefix = (branchConfig.GameFilesPrefix ?? "files").Trim().Trim('/');
                 if (!string.IsNullOrEmpty(prefix))
                 {
                     baseUrl = baseUrl + "/" + prefix;
