@@ -105,7 +105,7 @@ namespace NorbeRen.Tests
         {
             using (var page = new PageSession())
             {
-                page.Ask("{\"action\":\"setBranchConfig\",\"jsonContent\":\"uri: test\"}", "\"BranchId\":\"test\",\"BranchName\":\"Test\"");
+                page.Ask("{\"action\":\"setBranchConfig\",\"jsonContent\":\"# testers\\nuri: test\\n\"}", "\"BranchId\":\"test\",\"BranchName\":\"Test\"");
                 string config = File.ReadAllText(Install.PathOf("configOptions.xml"));
                 Assert.Contains("<op ip=\"127.0.0.1\" port=\"50210\" />", config);
                 Assert.Contains("folder=\"crashdumps-test\"", config);

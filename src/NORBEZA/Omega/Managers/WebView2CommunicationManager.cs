@@ -7,6 +7,7 @@ using Microsoft.Web.WebView2.Core;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
+using System.Web.Script.Serialization;
 using System.Diagnostics;
 using System.Linq;
 using NORBEZA.Omega.Config;
@@ -880,7 +881,7 @@ namespace NORBEZA.Omega.Managers
         {
             try
             {
-                string languageCode = ExtractLanguageFromMessage(message);
+                string languageCode = ExtractStringFromMessage(message, "language");
                 if (!string.IsNullOrEmpty(languageCode))
                     HandleLanguageChangeFromWeb(languageCode);
             }
@@ -897,7 +898,7 @@ namespace NORBEZA.Omega.Managers
         {
             try
             {
-                string languageCode = ExtractLanguageFromMessage(message);
+                string languageCode = ExtractStringFromMessage(message, "language");
                 if (!string.IsNullOrEmpty(languageCode))
                     HandleLanguageAvailabilityCheck(languageCode);
             }
@@ -1155,16 +1156,16 @@ namespace NORBEZA.Omega.Managers
         }
 
         /// <summary>
-        /// Extracts string value from JSON message
+        /// Extracts string value from JSON message, with its JSON escapes decoded
         /// </summary>
         private string ExtractStringFromMessage(string message, string key)
         {
             if (string.IsNullOrEmpty(message))
                 return null;
 
-            string pattern = "\"" + key + "\"\\s*:\\s*\"([^\"]*)\"";
+            string pattern = "\"" + key + "\"\\s*:\\s*(\"(?:[^\"\\\\]|\\\\.)*\")";
             Match match = Regex.Match(message, pattern);
-            return match.Success ? match.Groups[1].Value : null;
+            return match.Success ? new JavaScriptSerializer().Deserialize<string>(match.Groups[1].Value) : null;
         }
 
         #endregion
@@ -1560,7 +1561,7 @@ namespace NORBEZA.Omega.Managers
         {
             try
             {
-                string resolution = ExtractResolutionFromMessage(message);
+                string resolution = ExtractStringFromMessage(message, "resolution");
                 if (!string.IsNullOrEmpty(resolution))
                 {
                     SetResolution(resolution);
