@@ -57,8 +57,18 @@ namespace NorbeRen.Tests
                 var second = Process.Start(new ProcessStartInfo("mono", "NorbeRen.exe") { WorkingDirectory = Install.Dir, UseShellExecute = false });
                 try
                 {
-                    Assert.True(Install.WaitUntil(() => File.Exists(Install.PathOf("logs/launcher.log")) &&
-                        File.ReadAllText(Install.PathOf("logs/launcher.log")).Contains("Game Launcher is already running")));
+                    // The second launcher replaces launcher.log as it starts: a file not there yet is "not yet".
+                    Assert.True(Install.WaitUntil(() =>
+                    {
+                        try
+                        {
+                            return File.ReadAllText(Install.PathOf("logs/launcher.log")).Contains("Game Launcher is already running");
+                        }
+                        catch (IOException)
+                        {
+                            return false;
+                        }
+                    }));
                 }
                 finally
                 {
@@ -81,7 +91,7 @@ namespace NorbeRen.Tests
                 Assert.Contains("arg: [DBOO]\narg: [-branch]\narg: [Omega Main]\n", log);
                 Assert.Contains("<op ip=\"127.0.0.1\" port=\"50200\" />", log);
                 Assert.Contains("<BUGTRAP ip=\"127.0.0.1\" port=\"50300\" folder=\"crashdumps\" />", log);
-                Assert.True(File.ReadAllText(Install.PathOf("logs/launcher.log")).Contains("Launcher restored from system tray"));
+                Assert.True(Install.WaitUntil(() => File.ReadAllText(Install.PathOf("logs/launcher.log")).Contains("Launcher restored from system tray")));
             }
         }
 
