@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using NORBEZA.Omega.Managers;
 using Xunit;
@@ -120,6 +122,32 @@ namespace NorbeRen.Tests
             Assert.False(FileDownloadHelper.IsRetriableDownloadError(new IOException("There is not enough space on the disk.")));
             Assert.False(FileDownloadHelper.IsRetriableDownloadError(new WebException("404", WebExceptionStatus.ProtocolError)));
             Assert.False(FileDownloadHelper.IsRetriableDownloadError(null));
+        }
+
+        [Fact]
+        public async Task A_download_the_server_never_answers_ends_when_cancelled()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var accepted = listener.AcceptTcpClientAsync();
+                string destination = Path.Combine(_folder, "world.dat");
+                using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1)))
+                {
+                    var download = FileDownloadHelper.DownloadToFileAsync(
+                        "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/world.dat", destination, null, null, cancel.Token);
+
+                    Assert.Same(download, await Task.WhenAny(download, Task.Delay(TimeSpan.FromSeconds(20))));
+                    await Assert.ThrowsAsync<WebException>(() => download);
+                }
+                Assert.False(File.Exists(destination));
+                (await accepted).Close();
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         private string ManifestUrl => new Uri(Path.Combine(_folder, "cdn", "files", "version.json")).AbsoluteUri;

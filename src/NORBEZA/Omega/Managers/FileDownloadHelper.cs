@@ -128,11 +128,13 @@ namespace NORBEZA.Omega.Managers
             request.Method = "GET";
             request.UserAgent = userAgent ?? "Launcher/1.0";
             // No limit on getting the response; only individual reads are bounded, by the
-            // five-minute ReadWriteTimeout.
+            // five-minute ReadWriteTimeout. Cancelling the token aborts the request, so a server
+            // that never answers does not hold the download forever.
             request.Timeout = -1;
             request.ReadWriteTimeout = ReadWriteTimeoutMs;
             request.AllowAutoRedirect = true;
 
+            using CancellationTokenRegistration abortOnCancel = cancellationToken.Register(request.Abort);
             using WebResponse response = await request.GetResponseAsync().ConfigureAwait(false);
             using Stream responseStream = response.GetResponseStream();
             if (responseStream == null)
