@@ -50,7 +50,7 @@ namespace NorbeRen.Tests
             {
                 ["good.dat"] = (goodMd5.ToUpperInvariant(), 4, null),
                 ["version.json"] = ("anything", 1, null),
-                ["temp_patch.bin"] = ("anything", 1, null),
+                ["patch.tmp"] = ("anything", 1, null),
                 ["wrong.dat"] = (goodMd5, 4, null),
                 ["short.dat"] = (goodMd5, 5, null),
                 ["missing.dat"] = (goodMd5, 4, null),

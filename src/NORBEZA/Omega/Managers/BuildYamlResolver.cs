@@ -84,6 +84,7 @@ namespace NORBEZA.Omega.Managers
                 using (var client = new WebClient())
                 {
                     client.Headers.Add("User-Agent", "NorbeRenLauncher/1.0");
+                    client.Encoding = Encoding.UTF8;
                     var json = client.DownloadString(url);
                     if (string.IsNullOrWhiteSpace(json))
                     {

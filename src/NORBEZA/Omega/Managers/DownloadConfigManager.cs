@@ -76,11 +76,11 @@ namespace NORBEZA.Omega.Managers
                 throw new ArgumentException("Branch download link is missing or invalid in branch configuration.", nameof(branchConfig));
             }
 
-            // Extract base URL (protocol + hostname) from branch download link
+            // Extract base URL (protocol + hostname + port) from branch download link
             try
             {
                 var uri = new Uri(branchConfig.BranchDownloadLink);
-                var baseUrl = $"{uri.Scheme}://{uri.Host}";
+                var baseUrl = $"{uri.Scheme}://{uri.Authority}";
                 var launcherVersionUrl = $"{baseUrl}/launcher/launcher_version.txt";
                 return launcherVersionUrl;
             }
@@ -200,6 +200,7 @@ namespace NORBEZA.Omega.Managers
             using (var client = new WebClient())
             {
                 client.Headers.Add("User-Agent", "NorbeRenLauncher/1.0");
+                client.Encoding = System.Text.Encoding.UTF8;
                 versionJsonRaw = await DownloadManifestJsonAsync(client, versionJsonUrl).ConfigureAwait(false);
 
                 // When version.json is missing or empty, data.json becomes the primary manifest.

@@ -157,6 +157,7 @@ namespace NORBEZA.Omega.Managers
                                     using (WebClient webClient = new WebClient())
                                     {
                                         webClient.Headers.Add("User-Agent", DownloadUserAgent);
+                                        webClient.Encoding = System.Text.Encoding.UTF8;
                                         return await webClient.DownloadStringTaskAsync(dataJsonUrl).ConfigureAwait(false);
                                     }
                                 }, retries: 2, delayMilliseconds: 1000).ConfigureAwait(false);
@@ -239,18 +240,24 @@ namespace NORBEZA.Omega.Managers
                 };
                 _fileVerificationManager.OnProgressChanged += verifyProgressHandler;
 
-                var verifyResult = await _fileVerificationManager.VerifyFilesAsync(
-                        combinedChecksums,
-                        localPath,
-                        statusText: "verifying_files").ConfigureAwait(false);
+                (bool allFilesValid, int processedFiles, List<string> failedFiles) verifyResult;
+                try
+                {
+                    verifyResult = await _fileVerificationManager.VerifyFilesAsync(
+                            combinedChecksums,
+                            localPath,
+                            statusText: "verifying_files").ConfigureAwait(false);
+                }
+                finally
+                {
+                    // Unsubscribed even when VerifyFilesAsync throws, so no handler stays
+                    // attached to the shared verifier.
+                    _fileVerificationManager.OnProgressChanged -= verifyProgressHandler;
+                }
 
                 bool allFilesValid = verifyResult.Item1;
                 int processedFiles = verifyResult.Item2;
                 List<string> failedFiles = verifyResult.Item3;
-
-                // Unsubscribed only on success; if VerifyFilesAsync throws, the handler stays
-                // attached to the shared verifier.
-                _fileVerificationManager.OnProgressChanged -= verifyProgressHandler;
 
                 OnProgressChanged?.Invoke(ProgressVerifyWeight);
 
@@ -302,13 +309,12 @@ namespace NORBEZA.Omega.Managers
                 object progressLock = new object();
                 Dictionary<string, int> fileProgress = new Dictionary<string, int>();
 
-                // A Forms timer ticks on the thread that created it and needs a message loop
-                // there; with ConfigureAwait(false) above, this may be a pool thread with no loop,
-                // and then it never ticks. Progress is still reported from each task's finally
-                // block.
-                System.Windows.Forms.Timer speedUpdateTimer = new System.Windows.Forms.Timer();
+                // A pool-thread timer: after ConfigureAwait(false) above this may run on a thread
+                // with no message loop, where a Forms timer would never tick. Progress is also
+                // reported from each task's finally block.
+                System.Timers.Timer speedUpdateTimer = new System.Timers.Timer();
                 speedUpdateTimer.Interval = 500;
-                speedUpdateTimer.Tick += (s, e) =>
+                speedUpdateTimer.Elapsed += (s, e) =>
                 {
                     lock (progressLock)
                     {
@@ -385,13 +391,15 @@ namespace NORBEZA.Omega.Managers
                                 totalBytesDownloaded += bytesDownloaded;
                             }
 
-                            logWriter?.WriteLine($"DOWNLOADED: {file.filename}");
+                            lock (progressLock)
+                                logWriter?.WriteLine($"DOWNLOADED: {file.filename}");
                             OnFileDownloaded?.Invoke(file.filename);
                         }
                         catch (Exception ex)
                         {
                             _loggingManager.LogError($"Failed to download {file.filename} to {localFilePath}", ex);
-                            logWriter?.WriteLine($"ERROR: Failed to download {file.filename}: {ex.Message}");
+                            lock (progressLock)
+                                logWriter?.WriteLine($"ERROR: Failed to download {file.filename}: {ex.Message}");
                             OnFileFailed?.Invoke(file.filename);
                             throw;
                         }
@@ -502,16 +510,21 @@ namespace NORBEZA.Omega.Managers
                 };
                 _fileVerificationManager.OnProgressChanged += finalVerifyProgressHandler;
 
-                verifyResult = await _fileVerificationManager.VerifyFilesAsync(
-                        combinedChecksums,
-                        localPath,
-                        statusText: "verifying_files").ConfigureAwait(false);
+                try
+                {
+                    verifyResult = await _fileVerificationManager.VerifyFilesAsync(
+                            combinedChecksums,
+                            localPath,
+                            statusText: "verifying_files").ConfigureAwait(false);
+                }
+                finally
+                {
+                    _fileVerificationManager.OnProgressChanged -= finalVerifyProgressHandler;
+                }
 
                 bool finalAllFilesValid = verifyResult.Item1;
                 int finalProcessedFiles = verifyResult.Item2;
                 List<string> finalFailedFiles = verifyResult.Item3;
-
-                _fileVerificationManager.OnProgressChanged -= finalVerifyProgressHandler;
 
                 OnCurrentFileProgressChanged?.Invoke(100);
 

@@ -137,8 +137,8 @@ namespace NORBEZA.Omega.Managers
                     return true;
                 }
 
-                // Skip temporary files
-                if (fileName.StartsWith("temp") || fileName.StartsWith("tmp") || fileName.EndsWith(".tmp"))
+                // Skip temporary files (by extension: a game file may begin with "temp" or "tmp")
+                if (fileName.EndsWith(".tmp"))
                 {
                     return true;
                 }

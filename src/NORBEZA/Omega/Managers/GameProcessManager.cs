@@ -84,7 +84,11 @@ namespace NORBEZA.Omega.Managers
 
                 _lastLaunchedProcessName = GetProcessNameWithoutExtension(selectedEntrypoint);
 
-                _gameProcess = new Process();
+                // A relaunch releases the previous handle; that launch's monitor then stops
+                // without reporting, and the new process gets a monitor of its own.
+                Process previousProcess = _gameProcess;
+                Process gameProcess = _gameProcess = new Process();
+                previousProcess?.Dispose();
                 _gameProcess.StartInfo.FileName = gameExePath;
                 _gameProcess.StartInfo.WorkingDirectory = _appPath;
                 _gameProcess.StartInfo.UseShellExecute = false;
@@ -109,7 +113,7 @@ namespace NORBEZA.Omega.Managers
                 await Task.Delay(2000);
 
                 // Set up process monitoring in background
-                Task.Run(() => MonitorGameProcess());
+                Task.Run(() => MonitorGameProcess(gameProcess));
 
                 return true;
             }
@@ -132,7 +136,8 @@ namespace NORBEZA.Omega.Managers
 
         /// <summary>
         /// Empty arguments become "" so they still take up a position. Arguments with spaces, tabs
-        /// or quotes are wrapped, with inner quotes escaped as \".
+        /// or quotes are wrapped, with inner quotes escaped as \" and trailing backslashes doubled
+        /// so that they don't escape the closing quote.
         /// </summary>
         private static string QuoteProcessArgument(string argument)
         {
@@ -143,7 +148,7 @@ namespace NORBEZA.Omega.Managers
 
             if (argument.IndexOfAny(new[] { ' ', '\t', '"' }) >= 0)
             {
-                return "\"" + argument.Replace("\"", "\\\"") + "\"";
+                return "\"" + argument.Replace("\"", "\\\"") + new string('\\', argument.Length - argument.TrimEnd('\\').Length) + "\"";
             }
 
             return argument;
@@ -267,16 +272,19 @@ namespace NORBEZA.Omega.Managers
         /// <summary>
         /// Monitors the game process for termination
         /// </summary>
-        private void MonitorGameProcess()
+        private void MonitorGameProcess(Process gameProcess)
         {
             try
             {
                 // A StopGameProcess call ends this loop within one polling interval, because it
                 // clears _isGameRunning.
-                while (!_gameProcess.HasExited && _isGameRunning)
+                while (gameProcess == _gameProcess && !gameProcess.HasExited && _isGameRunning)
                 {
                     System.Threading.Thread.Sleep(5000); // Check every 5 seconds
                 }
+
+                if (gameProcess != _gameProcess)
+                    return;
 
                 // This runs whether the game exited or was stopped, so OnGameStateChanged(false)
                 // can fire twice after StopGameProcess.

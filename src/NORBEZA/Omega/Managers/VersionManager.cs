@@ -198,9 +198,10 @@ namespace NORBEZA.Omega.Managers
                 }
 
                 // Blocks on an async call. FetchServerManifestAsync uses ConfigureAwait(false),
-                // which keeps this wait from deadlocking when called on the UI thread.
+                // which keeps this wait from deadlocking when called on the UI thread. GetResult
+                // rethrows a WebException as it is, not wrapped in an AggregateException.
                 var fetchTask = FetchServerManifestAsync();
-                fetchTask.Wait();
+                fetchTask.GetAwaiter().GetResult();
                 string serverVersion = fetchTask.Result.Version;
                 MergedBranchManifestResult merged = fetchTask.Result.Manifest;
                 var localManifest = LoadLocalManifest();
@@ -292,7 +293,9 @@ namespace NORBEZA.Omega.Managers
             try
             {
                 EnsureLocalVersionJson();
-                var manifest = LoadLocalManifest();
+                // Read directly, so a file that can't be read fails here and is not overwritten
+                // with an empty file list.
+                var manifest = BranchManifestParser.Parse(File.ReadAllText(_configFilePath));
                 manifest.Version = newVersion;
                 manifest.UpdatedAt = DateTime.UtcNow.ToString("o");
                 WriteLocalManifestAtomic(BranchManifestParser.Serialize(manifest));

@@ -35,6 +35,7 @@ namespace NORBEZA.Omega.Managers
         private WebView2 _webView2;
         private bool _isInitialized;
         private bool _webContentReadyRaised;
+        private bool _initializationFailedRaised;
         private FileSystemWatcher _fileWatcher;
         private DateTime _lastFileChange = DateTime.MinValue;
         private string _lastMessage = string.Empty;
@@ -188,6 +189,12 @@ namespace NORBEZA.Omega.Managers
 
         private void NotifyInitializationFailed()
         {
+            // A failed EnsureCoreWebView2Async raises CoreWebView2InitializationCompleted and also
+            // throws into InitializeAsync's catch: the failure is raised once.
+            if (_initializationFailedRaised)
+                return;
+
+            _initializationFailedRaised = true;
             OnInitializationFailed?.Invoke(this, EventArgs.Empty);
         }
 
@@ -1318,11 +1325,13 @@ namespace NORBEZA.Omega.Managers
             if (string.IsNullOrEmpty(jsonString))
                 return string.Empty;
 
-            return jsonString
+            string escaped = jsonString
                 .Replace("\\", "\\\\")
                 .Replace("\"", "\\\"")
                 .Replace("\n", "\\n")
                 .Replace("\r", "\\r");
+            // Tabs and the other control characters may not stand raw in a JSON string either.
+            return Regex.Replace(escaped, "[\\u0000-\\u001f]", match => "\\u" + ((int)match.Value[0]).ToString("x4"));
         }
 
         /// <summary>
