@@ -499,7 +499,7 @@ namespace NORBEZA.Omega
                 // Set branch config in VersionManager before checking updates
                 _versionManager.SetBranchConfig(branchConfig);
 
-                var (serverJsonContent, manifestResult) = await _versionManager.FetchServerManifestAsync();
+                var (serverVersion, manifestResult) = await _versionManager.FetchServerManifestAsync();
                 if (manifestResult == null || !manifestResult.ManifestAvailable)
                 {
                     _loggingManager.LogError(manifestResult?.FetchError ?? "Branch manifests not found on CDN. Publish from Branch Manager.");
@@ -516,7 +516,7 @@ namespace NORBEZA.Omega
                         DownloadConfigManager.GetBranchVersionJsonUrl(branchConfig),
                         Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ""),
                         DownloadConfigManager.GetBaseDownloadUrl(branchConfig),
-                        serverJsonContent,
+                        serverVersion,
                         branchConfig);
                     return;
                 }

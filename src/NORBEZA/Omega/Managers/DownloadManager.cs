@@ -255,9 +255,6 @@ namespace NORBEZA.Omega.Managers
                     _fileVerificationManager.OnProgressChanged -= verifyProgressHandler;
                 }
 
-                bool allFilesValid = verifyResult.Item1;
-                int processedFiles = verifyResult.Item2;
-                List<string> failedFiles = verifyResult.Item3;
 
                 OnProgressChanged?.Invoke(ProgressVerifyWeight);
 
@@ -265,7 +262,7 @@ namespace NORBEZA.Omega.Managers
                 List<(string filename, string md5, long size, string url)> filesToDownload =
                     new List<(string filename, string md5, long size, string url)>();
 
-                foreach (string file in failedFiles)
+                foreach (string file in verifyResult.failedFiles)
                 {
                     // A failed name not found in the dictionary is skipped silently, so it is
                     // neither downloaded nor counted in totalFiles.
@@ -522,9 +519,8 @@ namespace NORBEZA.Omega.Managers
                     _fileVerificationManager.OnProgressChanged -= finalVerifyProgressHandler;
                 }
 
-                bool finalAllFilesValid = verifyResult.Item1;
-                int finalProcessedFiles = verifyResult.Item2;
-                List<string> finalFailedFiles = verifyResult.Item3;
+                bool finalAllFilesValid = verifyResult.allFilesValid;
+                int finalProcessedFiles = verifyResult.processedFiles;
 
                 OnCurrentFileProgressChanged?.Invoke(100);
 

@@ -156,7 +156,7 @@ namespace NORBEZA.Omega.Managers
         /// Verify files using optimized async operations with semaphores and parallel processing
         /// </summary>
         public async Task<(bool allFilesValid, int processedFiles, List<string> failedFiles)> VerifyFilesAsync(
-            Dictionary<string, (string md5, long size, string localHash)> combinedChecksums,
+            Dictionary<string, (string md5, long size, string url)> combinedChecksums,
             string localPath,
             string statusText = "Verifying files...",
             CancellationToken cancellationToken = default)

@@ -200,10 +200,7 @@ namespace NORBEZA.Omega.Managers
                 // Blocks on an async call. FetchServerManifestAsync uses ConfigureAwait(false),
                 // which keeps this wait from deadlocking when called on the UI thread. GetResult
                 // rethrows a WebException as it is, not wrapped in an AggregateException.
-                var fetchTask = FetchServerManifestAsync();
-                fetchTask.GetAwaiter().GetResult();
-                string serverVersion = fetchTask.Result.Version;
-                MergedBranchManifestResult merged = fetchTask.Result.Manifest;
+                var (serverVersion, merged) = FetchServerManifestAsync().GetAwaiter().GetResult();
                 var localManifest = LoadLocalManifest();
 
                 if (merged == null || !merged.ManifestAvailable)
@@ -403,9 +400,7 @@ namespace NORBEZA.Omega.Managers
                     return;
                 }
 
-                var fetchResult = await FetchServerManifestAsync().ConfigureAwait(false);
-                string serverVersion = fetchResult.Version;
-                MergedBranchManifestResult merged = fetchResult.Manifest;
+                var (serverVersion, merged) = await FetchServerManifestAsync().ConfigureAwait(false);
 
                 if (merged == null || !merged.ManifestAvailable)
                 {

@@ -1095,9 +1095,9 @@ namespace NORBEZA.Omega.Managers
             try
             {
                 var serverData = await _versionManager.FetchServerManifestAsync().ConfigureAwait(false);
-                if (serverData.Item2 != null && serverData.Item2.ManifestAvailable && !string.IsNullOrWhiteSpace(serverData.Item1))
+                if (serverData.Manifest != null && serverData.Manifest.ManifestAvailable && !string.IsNullOrWhiteSpace(serverData.Version))
                 {
-                    serverVersion = serverData.Item1;
+                    serverVersion = serverData.Version;
                 }
             }
             catch (Exception ex)
@@ -1245,11 +1245,7 @@ namespace NORBEZA.Omega.Managers
 
             _versionManager?.SetBranchConfig(branchConfig);
 
-            string serverVersion;
-            MergedBranchManifestResult branchManifest;
-            var serverData = await _versionManager.FetchServerManifestAsync().ConfigureAwait(false);
-            serverVersion = serverData.Item1;
-            branchManifest = serverData.Item2;
+            var (serverVersion, branchManifest) = await _versionManager.FetchServerManifestAsync().ConfigureAwait(false);
 
             if (branchManifest == null || !branchManifest.ManifestAvailable)
             {
@@ -1481,11 +1477,9 @@ namespace NORBEZA.Omega.Managers
                 _uiManager.UpdateStatus("verifying_files");
 
                 // Get branch config and server version
-                BranchConfig branchConfig;
-                string serverVersion;
                 var configResult = await GetBranchConfigAndServerVersionAsync().ConfigureAwait(false);
-                branchConfig = configResult.Item1;
-                serverVersion = configResult.Item2;
+                BranchConfig branchConfig = configResult.Item1;
+                string serverVersion = configResult.Item2;
 
                 if (branchConfig == null)
                 {
