@@ -80,9 +80,7 @@ namespace NORBEZA.Omega.Managers
             try
             {
                 var uri = new Uri(branchConfig.BranchDownloadLink);
-                var baseUrl = $"{uri.Scheme}://{uri.Authority}";
-                var launcherVersionUrl = $"{baseUrl}/launcher/launcher_version.txt";
-                return launcherVersionUrl;
+                return $"{uri.Scheme}://{uri.Authority}/launcher/{LAUNCHER_VERSION_FILE}";
             }
             catch (UriFormatException ex)
             {

@@ -464,7 +464,7 @@ namespace NORBEZA.Omega.Managers
                     // reserve used by HasEnoughDiskSpace.
                     if (ContainsDiskFullException(ex))
                     {
-                        long requiredFreeBytes = totalDownloadBytes + (1024L * 1024L * 1024L);
+                        long requiredFreeBytes = totalDownloadBytes + DiskSpaceHelper.DownloadSafetyBufferBytes;
                         // If free space cannot be read, the report shows zero available rather
                         // than skipping the message.
                         if (!DiskSpaceHelper.TryGetAvailableFreeSpace(localPath, out long availableFreeBytes, out _))
@@ -757,9 +757,7 @@ namespace NORBEZA.Omega.Managers
         {
             // A 1 GiB margin is kept on top of the estimate; e.g. a 2 GiB download needs 3 GiB
             // free.
-            const long reserveBytes = 1024L * 1024L * 1024L;
-
-            requiredBytes = totalDownloadBytes + reserveBytes;
+            requiredBytes = totalDownloadBytes + DiskSpaceHelper.DownloadSafetyBufferBytes;
             availableBytes = 0;
 
             // When free space cannot be read the download proceeds, so a full disk then shows up

@@ -54,7 +54,7 @@ namespace NORBEZA.Omega.Managers
 
                 var manifest = new BranchManifest
                 {
-                    Version = "0.000",
+                    Version = DownloadConfigManager.DEFAULT_LOCAL_VERSION,
                     UpdatedAt = DateTime.UtcNow.ToString("o"),
                     Files = new System.Collections.Generic.List<BranchManifestFileEntry>()
                 };
@@ -138,7 +138,7 @@ namespace NORBEZA.Omega.Managers
             try
             {
                 var local = LoadLocalManifest();
-                return string.IsNullOrWhiteSpace(local.Version) ? "0.000" : local.Version;
+                return string.IsNullOrWhiteSpace(local.Version) ? DownloadConfigManager.DEFAULT_LOCAL_VERSION : local.Version;
             }
             catch (Exception ex)
             {
@@ -147,7 +147,7 @@ namespace NORBEZA.Omega.Managers
                 OnStatusUpdate?.Invoke("Error reading local version: " + ex.Message + ". Your connection has been blocked, try using a VPN.");
             }
 
-            return "0.000";
+            return DownloadConfigManager.DEFAULT_LOCAL_VERSION;
         }
 
         public static bool NeedsManifestSync(BranchManifest server, BranchManifest local, bool forceVerify)
@@ -331,7 +331,7 @@ namespace NORBEZA.Omega.Managers
         {
             return new BranchManifest
             {
-                Version = string.IsNullOrWhiteSpace(serverManifest.Version) ? "0.000" : serverManifest.Version.Trim(),
+                Version = string.IsNullOrWhiteSpace(serverManifest.Version) ? DownloadConfigManager.DEFAULT_LOCAL_VERSION : serverManifest.Version.Trim(),
                 VersionCode = serverManifest.VersionCode,
                 UpdatedAt = string.IsNullOrWhiteSpace(serverManifest.UpdatedAt)
                     ? DateTime.UtcNow.ToString("o")
