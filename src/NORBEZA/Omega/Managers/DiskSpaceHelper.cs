@@ -107,9 +107,7 @@ namespace NORBEZA.Omega.Managers
         /// </summary>
         public static string BuildInsufficientSpaceStatus(string path, long requiredBytes, long availableBytes)
         {
-            string driveLabel;
-            long _;
-            TryGetAvailableFreeSpace(path, out _, out driveLabel);
+            TryGetAvailableFreeSpace(path, out _, out string driveLabel);
             if (string.IsNullOrWhiteSpace(driveLabel))
             {
                 driveLabel = "C:";

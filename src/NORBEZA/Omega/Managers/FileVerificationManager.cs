@@ -89,13 +89,13 @@ namespace NORBEZA.Omega.Managers
                     // retried. Waits are 500 ms, then 1000 ms.
                     if (attempt < 3)
                     {
-                        _loggingManager.LogWarning($"File access attempt {attempt} failed for {filePath}, retrying in {500}ms...");
+                        _loggingManager.LogWarning($"File access attempt {attempt} failed for {filePath}, retrying in 500ms...");
                         Thread.Sleep(500 * attempt); // Backoff: 500ms, 1s
                         continue;
                     }
                     else
                     {
-                        _loggingManager.LogError($"ERROR calculating MD5 for {filePath}: File is locked by another process after {3} attempts", ioEx);
+                        _loggingManager.LogError($"ERROR calculating MD5 for {filePath}: File is locked by another process after 3 attempts", ioEx);
                         throw; // Re-throw na última tentativa
                     }
                 }

@@ -404,9 +404,8 @@ namespace NORBEZA.Omega.Managers
 
                 if (merged == null || !merged.ManifestAvailable)
                 {
-                    var ExceptionB = new Exception(merged?.FetchError ??
+                    _loggingManager.LogError(merged?.FetchError ??
                         "Branch manifests (version.json / data.json) not found on CDN. Publish the branch from Branch Manager.");
-                    _loggingManager.LogError(ExceptionB.Message);
                     OnStatusUpdate?.Invoke("error_branch_manifest_not_found");
                     return;
                 }
