@@ -46,7 +46,7 @@ namespace NorbeRen.Tests
             File.WriteAllText(Path.Combine(_folder, "short.dat"), "good");
             File.WriteAllText(Path.Combine(_root, "outside.dat"), "good");
             const string goodMd5 = "755f85c2723bb39381c7379a604160d8";
-            var checksums = new Dictionary<string, (string md5, long size, string localHash)>
+            var checksums = new Dictionary<string, (string md5, long size, string url)>
             {
                 ["good.dat"] = (goodMd5.ToUpperInvariant(), 4, null),
                 ["version.json"] = ("anything", 1, null),
