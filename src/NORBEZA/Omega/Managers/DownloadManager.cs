@@ -238,23 +238,8 @@ namespace NORBEZA.Omega.Managers
                     int verifyPercent = (int)(percent * ProgressVerifyWeight / 100.0);
                     OnProgressChanged?.Invoke(Math.Min(ProgressVerifyWeight, verifyPercent));
                 };
-                _fileVerificationManager.OnProgressChanged += verifyProgressHandler;
 
-                (bool allFilesValid, int processedFiles, List<string> failedFiles) verifyResult;
-                try
-                {
-                    verifyResult = await _fileVerificationManager.VerifyFilesAsync(
-                            combinedChecksums,
-                            localPath,
-                            statusText: "verifying_files").ConfigureAwait(false);
-                }
-                finally
-                {
-                    // Unsubscribed even when VerifyFilesAsync throws, so no handler stays
-                    // attached to the shared verifier.
-                    _fileVerificationManager.OnProgressChanged -= verifyProgressHandler;
-                }
-
+                var verifyResult = await VerifyFilesWithProgressAsync(combinedChecksums, localPath, verifyProgressHandler).ConfigureAwait(false);
 
                 OnProgressChanged?.Invoke(ProgressVerifyWeight);
 
@@ -505,19 +490,8 @@ namespace NORBEZA.Omega.Managers
                     int overallPercent = (ProgressVerifyWeight + ProgressDownloadWeight) + verifyPercent;
                     OnProgressChanged?.Invoke(Math.Min(100, overallPercent));
                 };
-                _fileVerificationManager.OnProgressChanged += finalVerifyProgressHandler;
 
-                try
-                {
-                    verifyResult = await _fileVerificationManager.VerifyFilesAsync(
-                            combinedChecksums,
-                            localPath,
-                            statusText: "verifying_files").ConfigureAwait(false);
-                }
-                finally
-                {
-                    _fileVerificationManager.OnProgressChanged -= finalVerifyProgressHandler;
-                }
+                verifyResult = await VerifyFilesWithProgressAsync(combinedChecksums, localPath, finalVerifyProgressHandler).ConfigureAwait(false);
 
                 bool finalAllFilesValid = verifyResult.allFilesValid;
                 int finalProcessedFiles = verifyResult.processedFiles;
@@ -633,6 +607,26 @@ namespace NORBEZA.Omega.Managers
             }
         }
 
+        /// <summary>
+        /// Runs the shared verifier with a progress handler attached for this call only: it is
+        /// detached even when VerifyFilesAsync throws.
+        /// </summary>
+        private async Task<(bool allFilesValid, int processedFiles, List<string> failedFiles)> VerifyFilesWithProgressAsync(
+            Dictionary<string, (string md5, long size, string url)> combinedChecksums, string localPath, Action<int> progressHandler)
+        {
+            _fileVerificationManager.OnProgressChanged += progressHandler;
+            try
+            {
+                return await _fileVerificationManager.VerifyFilesAsync(
+                        combinedChecksums,
+                        localPath,
+                        statusText: "verifying_files").ConfigureAwait(false);
+            }
+            finally
+            {
+                _fileVerificationManager.OnProgressChanged -= progressHandler;
+            }
+        }
 
         private async Task<T> RetryPolicy<T>(Func<Task<T>> action, int retries, int delayMilliseconds)
         {
