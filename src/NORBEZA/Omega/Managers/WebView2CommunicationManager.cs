@@ -1124,18 +1124,6 @@ namespace NORBEZA.Omega.Managers
         }
 
         /// <summary>
-        /// Extracts language code from JSON message
-        /// </summary>
-        private string ExtractLanguageFromMessage(string message)
-        {
-            if (string.IsNullOrEmpty(message))
-                return null;
-
-            Match match = Regex.Match(message, "\"language\"\\s*:\\s*\"([^\"]+)\"");
-            return match.Success ? match.Groups[1].Value : null;
-        }
-
-        /// <summary>
         /// Extracts boolean value from JSON message
         /// </summary>
         private bool ExtractBooleanFromMessage(string message, string key)
@@ -1880,18 +1868,6 @@ namespace NORBEZA.Omega.Managers
             {
                 _loggingManager.LogError("Error setting resolution: " + ex.Message);
             }
-        }
-
-        /// <summary>
-        /// Extracts resolution from JSON message
-        /// </summary>
-        private string ExtractResolutionFromMessage(string message)
-        {
-            if (string.IsNullOrEmpty(message))
-                return null;
-
-            Match match = Regex.Match(message, "\"resolution\"\\s*:\\s*\"([^\"]+)\"");
-            return match.Success ? match.Groups[1].Value : null;
         }
 
         #endregion
