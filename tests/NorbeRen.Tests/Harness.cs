@@ -303,6 +303,17 @@ namespace NorbeRen.Tests
                 Tray.NotifyIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == text).PerformClick()));
         }
 
+        /// <summary>Closes the open form of that title, as its close box does; false while none is open.</summary>
+        public bool CloseForm(string title)
+        {
+            return (bool)Globals.pForm.Invoke(new Func<bool>(() =>
+            {
+                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title);
+                form?.Close();
+                return form != null;
+            }));
+        }
+
         /// <summary>Reports an exception that nothing caught on the UI thread, as the message loop does.</summary>
         public void RaiseUnhandledUiException(string message)
         {

@@ -125,6 +125,13 @@ namespace NorbeRen.Tests
 
                 page.Ask("{\"action\":\"setBranchConfig\",\"jsonContent\":\"\"}", "\"branchConfig\":null");
                 Assert.Equal("main", new LauncherSettingsManager(new LoggingManager(Path.GetTempFileName()), "http://127.0.0.1:18765").GetBranchConfig().BranchId);
+
+                int mark = page.Mark();
+                page.Send("{\"action\":\"selectBranchConfigFile\"}");
+                Assert.True(Install.WaitUntil(() => page.Launcher.CloseForm("Select Branch")));
+                page.WaitFor("\"action\":\"branchConfigFileSelected\",\"success\":false,\"error\":\"cancelled\"", mark);
+                page.Send("{\"action\":\"closeLauncher\"}");
+                Assert.True(Install.WaitUntil(() => page.Exited), "closeLauncher after the file dialog did not end the launcher");
             }
         }
 

@@ -463,7 +463,6 @@ namespace NORBEZA.Omega
                     _launcherSettingsManager = null;
                     
                     GC.Collect();
-                    GC.WaitForPendingFinalizers();
                 }
                 catch (Exception ex)
                 {
